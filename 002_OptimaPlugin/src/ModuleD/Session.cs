@@ -1,0 +1,16 @@
+using static OptimaPlugin.ModuleD.Session;
+
+namespace OptimaPlugin.ModuleD
+{
+    public class Session
+    {
+        protected dynamic Login { get; private set; }
+        protected dynamic Sesja  { get; private set; }
+        public Session(dynamic login)
+        {
+            Login = login;
+            // Bound at runtime, so a null or mismatched login fails here.
+            Sesja = Login.CreateSession();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorsaVex.Exceptions
+{
+    public class NullBodyRequestException : PrivovioException
+    {
+        public NullBodyRequestException(string message) : base(message) {}
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorsaVex.Exceptions
+{
+    public class ObjectMappingException : PrivovioException
+    {
+        public ObjectMappingException(string message) : base(message) { }
+    }
+}

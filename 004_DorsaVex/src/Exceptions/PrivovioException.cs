@@ -1,0 +1,7 @@
+namespace DorsaVex.Exceptions
+{
+    public class PrivovioException : Exception
+    {
+        public PrivovioException(string message) : base(message) {}
+    }
+}
