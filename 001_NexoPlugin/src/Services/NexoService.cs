@@ -1183,7 +1183,7 @@ namespace NexoPlugin.Services
                     nowyDokument.Dane.Uwagi = "kompletacja:" + doc.Uwagi;
                 }
 
-                if (doc.ContentDocType == WelneVanShared.Models.ContentDocumentType.FULL)
+                if (doc.ContentDocType == WelneVanShared.Models.ContentDocumentType.COMPLETE)
                 {
                     foreach (var poz in nowyDokument.Dane.Pozycje)
                     {
@@ -1316,7 +1316,7 @@ namespace NexoPlugin.Services
                 {
                     nowyDokument.Dane.Uwagi = "kompletacja:" + doc.Uwagi;
                 }
-                if (doc.ContentDocType == WelneVanShared.Models.ContentDocumentType.FULL)
+                if (doc.ContentDocType == WelneVanShared.Models.ContentDocumentType.COMPLETE)
                 {
                     foreach (var poz in nowyDokument.Dane.Pozycje)
                     {
@@ -1390,6 +1390,7 @@ namespace NexoPlugin.Services
 
             sqlConnString = $"data source={serwer};user id={sqlLogin};password={sqlPass};initial catalog={db};Encrypt=False;TrustServerCertificate=True;Persist Security Info=true";
             priceListName = cennik;
+            contractorTypeDefault = grupy;
         }
 
         private XmlDocument BladBazyXml(string metoda)
@@ -1833,8 +1834,8 @@ namespace NexoPlugin.Services
 
             string s1 = "a.CenaEwidencyjna as Price, "; 
             string s1b = "'CenyEw.' as WhatPrices, ";
-            if (urlType == WelneVanShared.Models.DocumentTypes.WydanieZewnetrzne || urlType == WelneVanShared.Models.DocumentTypes.FakturaSprzedazy || urlType == WelneVanShared.Models.DocumentTypes.ZamowienieOdKlienta ||
-                urlType == WelneVanShared.Models.DocumentTypes.ParagonImienny || urlType == WelneVanShared.Models.DocumentTypes.Paragon)
+            if (urlType == WelneVanShared.Models.DocumentTypes.WZ || urlType == WelneVanShared.Models.DocumentTypes.FS || urlType == WelneVanShared.Models.DocumentTypes.ZK ||
+                urlType == WelneVanShared.Models.DocumentTypes.PA)
             {
                 s1 = "pc.CenaBrutto as Price, ";
                 s1b = "'CenySprz.Brutto' as WhatPrices, ";
@@ -1907,7 +1908,7 @@ FOR XML path('Info'), ELEMENTS, TYPE
             var s5 = "where 1=1 ";
             if (key.ToUpper().Contains("FROMNAME")) { s5 += "and s.Name like @name "; }
             if (key.ToUpper().Contains("SYMBOL")) { s5 += "and s.Symbol like @symbol "; }
-            if (key.ToUpper().Contains("WAREHOUSE") && urlType != WelneVanShared.Models.DocumentTypes.PrzychodWewnetrzny)
+            if (key.ToUpper().Contains("WAREHOUSE") && urlType != WelneVanShared.Models.DocumentTypes.PW)
             {
                 s5 += "and (s.mag = @mag or s.mag is null) ";
             }
@@ -2054,11 +2055,13 @@ FOR XML path('Info'), ELEMENTS, TYPE
             using Uchwyt sfera = NexoPlugin.Helper.Uchwyty.UtworzNowy(danePolaczenia, new NexoPlugin.Helper.PostepLadowaniaSfery());
             switch (d.DocType)
             {
-                case WelneVanShared.Models.DocumentTypes.PrzyjecieZewnetrzne: return CompletionPZ(d, sfera);
-                case WelneVanShared.Models.DocumentTypes.FakturaSprzedazy: return CompletionFS(d, sfera);
-                case WelneVanShared.Models.DocumentTypes.WydanieZewnetrzne: return CompletionWZ(d, sfera);
-                case WelneVanShared.Models.DocumentTypes.ZamowienieOdKlienta: return CompletionZK(d, sfera);
-                case WelneVanShared.Models.DocumentTypes.ZamowienieDoDostawcy: return CompletionZD(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.PZ: return CompletionPZ(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.FZ: return CompletionFZ(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.PW: return CompletionPW(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.FS: return CompletionFS(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.WZ: return CompletionWZ(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.ZK: return CompletionZK(d, sfera);
+                case WelneVanShared.Models.DocumentTypes.ZD: return CompletionZD(d, sfera);
                 default: return new Dictionary<string, string> { { "ERROR", "WelneVan-Brak implementacji typu dokumentu " + d.Number } };
             }
         }
@@ -2072,8 +2075,8 @@ FOR XML path('Info'), ELEMENTS, TYPE
                 return new Dictionary<string, string> { { "ERROR", "dokument nie zawiera magazynu docelowego." } };
 
             int nmagDo = 0;
-            if (d.DocType == WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweJednokrokowe
-                || d.DocType == WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweDwukrokowe)
+            if (d.DocType == WelneVanShared.Models.DocumentTypes.MMP
+                || d.DocType == WelneVanShared.Models.DocumentTypes.MMW)
             {
                 if (!int.TryParse(d.ContractorId, out nmagDo))
                     return new Dictionary<string, string> { { "ERROR", "Błąd odczytu magazynu docelowego z SubiektNexo dla dokumentu typu MM." } };
@@ -2085,33 +2088,33 @@ FOR XML path('Info'), ELEMENTS, TYPE
             var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
             switch (d.DocType)
             {
-                case WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweDwukrokowe:
+                case WelneVanShared.Models.DocumentTypes.MMW:
                     konf = konfigurajca.DaneDomyslne.WydanieMiedzymagazynowe; break;
-                case WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweJednokrokowe:
+                case WelneVanShared.Models.DocumentTypes.MMP:
                     konf = konfigurajca.DaneDomyslne.PrzyjecieMiedzymagazynowe; break;
-                case WelneVanShared.Models.DocumentTypes.PrzyjecieZewnetrzne:
+                case WelneVanShared.Models.DocumentTypes.PZ:
                     konf = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne; break;
-                case WelneVanShared.Models.DocumentTypes.FakturaZakupuVAT:
+                case WelneVanShared.Models.DocumentTypes.FZ:
                     konf = konfigurajca.DaneDomyslne.FakturaZakupuVAT; break;
-                case WelneVanShared.Models.DocumentTypes.FakturaSprzedazy:
+                case WelneVanShared.Models.DocumentTypes.FS:
                     konf = konfigurajca.DaneDomyslne.FakturaVAT; break;
-                case WelneVanShared.Models.DocumentTypes.Paragon:
+                case WelneVanShared.Models.DocumentTypes.PA:
                     if (d.ContractorId == null)
                         konf = konfigurajca.DaneDomyslne.Paragon;
                     else
                         konf = konfigurajca.DaneDomyslne.ParagonImienny;
                     break;
-                case WelneVanShared.Models.DocumentTypes.WydanieZewnetrzne:
+                case WelneVanShared.Models.DocumentTypes.WZ:
                     konf = konfigurajca.DaneDomyslne.WydanieZewnetrzne; break;
-                case WelneVanShared.Models.DocumentTypes.RozchodWewnetrzny:
+                case WelneVanShared.Models.DocumentTypes.RW:
                     konf = konfigurajca.DaneDomyslne.RozchodWewnetrzny; break;
-                case WelneVanShared.Models.DocumentTypes.PrzychodWewnetrzny:
+                case WelneVanShared.Models.DocumentTypes.PW:
                     konf = konfigurajca.DaneDomyslne.PrzychodWewnetrzny; break;
-                case WelneVanShared.Models.DocumentTypes.ZamowienieOdKlienta:
+                case WelneVanShared.Models.DocumentTypes.ZK:
                     konf = konfigurajca.DaneDomyslne.ZamowienieOdKlienta; break;
-                case WelneVanShared.Models.DocumentTypes.ZamowienieDoDostawcy:
+                case WelneVanShared.Models.DocumentTypes.ZD:
                     konf = konfigurajca.DaneDomyslne.ZamowienieDoDostawcy; break;
-                case WelneVanShared.Models.DocumentTypes.InwentaryzacjaFiltrowana:
+                case WelneVanShared.Models.DocumentTypes.INW:
                     konf = konfigurajca.DaneDomyslne.SpisInwentaryzacyjny; break;
                 default:
                     return new Dictionary<string, string> { { "ERROR", $"Brak implementacji typu dokumentu {d.DocType} dla {d.Number}" } };
@@ -2123,8 +2126,8 @@ FOR XML path('Info'), ELEMENTS, TYPE
                 return new Dictionary<string, string> { { "ERROR", $"Nie znaleziono w Nexo magazynu: {d.WarehouseId}" } };
 
             ModelDanych.Magazyn magazynDo = null;
-            if (d.DocType == WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweDwukrokowe
-                || d.DocType == WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweJednokrokowe)
+            if (d.DocType == WelneVanShared.Models.DocumentTypes.MMW
+                || d.DocType == WelneVanShared.Models.DocumentTypes.MMP)
             {
                 int kodMag = 0;
                 bool bmag = int.TryParse(d.ContractorId, out kodMag);
@@ -2134,14 +2137,14 @@ FOR XML path('Info'), ELEMENTS, TYPE
             }
 
             ModelDanych.Podmiot kontrahent = null;
-            if (d.DocType == WelneVanShared.Models.DocumentTypes.PrzyjecieZewnetrzne
-                || d.DocType == WelneVanShared.Models.DocumentTypes.FakturaZakupuVAT
-                || d.DocType == WelneVanShared.Models.DocumentTypes.WydanieZewnetrzne
-                || d.DocType == WelneVanShared.Models.DocumentTypes.ZamowienieOdKlienta
-                || d.DocType == WelneVanShared.Models.DocumentTypes.ZamowienieDoDostawcy
-                || d.DocType == WelneVanShared.Models.DocumentTypes.RozchodWewnetrzny
-                || d.DocType == WelneVanShared.Models.DocumentTypes.FakturaSprzedazy
-                || (d.DocType == WelneVanShared.Models.DocumentTypes.Paragon && d.ContractorId != null))
+            if (d.DocType == WelneVanShared.Models.DocumentTypes.PZ
+                || d.DocType == WelneVanShared.Models.DocumentTypes.FZ
+                || d.DocType == WelneVanShared.Models.DocumentTypes.WZ
+                || d.DocType == WelneVanShared.Models.DocumentTypes.ZK
+                || d.DocType == WelneVanShared.Models.DocumentTypes.ZD
+                || d.DocType == WelneVanShared.Models.DocumentTypes.RW
+                || d.DocType == WelneVanShared.Models.DocumentTypes.FS
+                || (d.DocType == WelneVanShared.Models.DocumentTypes.PA && d.ContractorId != null))
             {
                 int kod_ContractorId = 0;
                 bool bk = int.TryParse(d.ContractorId, out kod_ContractorId);
@@ -2154,18 +2157,18 @@ FOR XML path('Info'), ELEMENTS, TYPE
 
             switch (d.DocType)
             {
-                case WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweDwukrokowe: return CreateMW(d, sfera, konf, magazyn, magazynDo);
-                case WelneVanShared.Models.DocumentTypes.PrzesuniecieMiedzymagazynoweJednokrokowe: return CreateMP(d, sfera, konf, magazyn, magazynDo);
-                case WelneVanShared.Models.DocumentTypes.PrzyjecieZewnetrzne: return CreatePZ(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.FakturaZakupuVAT: return CreateFZ(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.WydanieZewnetrzne: return CreateWZ(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.FakturaSprzedazy: return CreateFS(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.Paragon: return CreatePA(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.PrzychodWewnetrzny: return CreatePW(d, sfera, konf, magazyn);
-                case WelneVanShared.Models.DocumentTypes.RozchodWewnetrzny: return CreateRW(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.ZamowienieOdKlienta: return CreateZK(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.ZamowienieDoDostawcy: return CreateZD(d, sfera, konf, magazyn, kontrahent);
-                case WelneVanShared.Models.DocumentTypes.InwentaryzacjaFiltrowana: return CreateINW(d, sfera, konf, magazyn);
+                case WelneVanShared.Models.DocumentTypes.MMW: return CreateMW(d, sfera, konf, magazyn, magazynDo);
+                case WelneVanShared.Models.DocumentTypes.MMP: return CreateMP(d, sfera, konf, magazyn, magazynDo);
+                case WelneVanShared.Models.DocumentTypes.PZ: return CreatePZ(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.FZ: return CreateFZ(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.WZ: return CreateWZ(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.FS: return CreateFS(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.PA: return CreatePA(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.PW: return CreatePW(d, sfera, konf, magazyn);
+                case WelneVanShared.Models.DocumentTypes.RW: return CreateRW(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.ZK: return CreateZK(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.ZD: return CreateZD(d, sfera, konf, magazyn, kontrahent);
+                case WelneVanShared.Models.DocumentTypes.INW: return CreateINW(d, sfera, konf, magazyn);
                 default: return new Dictionary<string, string> { { "ERROR", $"Brak implemetacji dla tworzenia dokumentu typu: {d.DocType}" } };
             }
         }

@@ -181,9 +181,9 @@ namespace OptimaPlugin.Services
                         return Err("ERP Optima: brak pozycji po przetworzeniu towarów.");
 
                     bool isAIexist = false; int aiKey = 0;
-                    // With inventory method 2 or 3, an IN document must attach to an existing
+                    // With inventory method 2 or 3, an INW document must attach to an existing
                     // inventory sheet. Method 1 creates the document without one.
-                    if (doc.DocType == DocumentTypes.IN && inwMethod > 1)
+                    if (doc.DocType == DocumentTypes.INW && inwMethod > 1)
                     {
                         // This query runs on the shared SqlConnection from inside the STA thread,
                         // while the Get* methods use the same connection from the caller's thread.
@@ -227,7 +227,7 @@ namespace OptimaPlugin.Services
 
         private Dictionary<string, string>? WalidujCreate(PrivovioDocument doc)
         {
-            // Only documents marked NEW can be created. Completion uses COMPLETE or COMPLETE2
+            // Only documents marked NEW can be created. Completion uses COMPLETE or INCOMPLETE
             // instead.
             if (doc.ContentDocType != ContentDocumentType.NEW)
                 return Err($"ERP Optima: zły typ dokumentu {doc.ContentDocType}; oczekiwano NEW.");
@@ -238,7 +238,7 @@ namespace OptimaPlugin.Services
                 if (!int.TryParse(doc.ContractorId, out int mid) || mid == -1)
                     return Err("ERP Optima: dokument " + doc.Number + " nie zawiera magazynu docelowego.");
             }
-            else if (doc.DocType != DocumentTypes.IN && doc.DocType != DocumentTypes.PPR
+            else if (doc.DocType != DocumentTypes.INW && doc.DocType != DocumentTypes.PPR
                      && doc.DocType != DocumentTypes.INI && doc.DocType != DocumentTypes.WPS
                      && string.IsNullOrEmpty(doc.ContractorId))
                 return Err("ERP Optima: dokument " + doc.Number + " nie zawiera kontrahenta.");
@@ -251,7 +251,7 @@ namespace OptimaPlugin.Services
 
         private Dictionary<string, string>? WalidujComplete(PrivovioDocument doc)
         {
-            if (doc.ContentDocType != ContentDocumentType.COMPLETE && doc.ContentDocType != ContentDocumentType.COMPLETE2)
+            if (doc.ContentDocType != ContentDocumentType.COMPLETE && doc.ContentDocType != ContentDocumentType.INCOMPLETE)
                 return Err($"ERP Optima: zły typ dokumentu {doc.ContentDocType}; oczekiwano COMPLETE.");
             if (doc.PrivovioProducts == null || doc.PrivovioProducts.Count == 0)
                 return Err("ERP Optima: dokument nie zawiera pozycji.");
@@ -289,8 +289,8 @@ namespace OptimaPlugin.Services
                     finally { done.Set(); }
                 }));
                 // The apartment state must be set before Start. It cannot be changed on a running
-                // thread.
-                t.SetApartmentState(System.Threading.ApartmentState.STA);
+                // thread. Where the system has no COM it stays unset instead of throwing.
+                t.TrySetApartmentState(System.Threading.ApartmentState.STA);
                 // As a background thread it does not keep the process alive if the wait below
                 // times out.
                 t.IsBackground = true;
@@ -540,7 +540,7 @@ namespace OptimaPlugin.Services
                 case DocumentTypes.FZ:
                 case DocumentTypes.WZ:
                 case DocumentTypes.PZ:
-                case DocumentTypes.IN:
+                case DocumentTypes.INW:
                 case DocumentTypes.WWU:
                     price = @"max(case 
                                 when cc.ListPriceName = @purchasePriceDef then 

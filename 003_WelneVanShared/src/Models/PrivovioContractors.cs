@@ -7,7 +7,8 @@ public enum DocumentTypes
 {
   NONE = 0, PZ = 1, FZ = 2, PW = 3, RW = 4, INW = 5,
   WZ = 6, FS = 7, ZK = 8, ZD = 9, PC = 10, PA = 11,
-  MM = 12, MW = 13, MP = 14, MMW = 15, MMP = 16, PWP = 17
+  MM = 12, MW = 13, MP = 14, MMW = 15, MMP = 16, PWP = 17,
+  PPR = 18, INI = 19, WPS = 20, WWU = 21
 }
 
 public enum ContentDocumentType { NONE, NEW, EDIT, COMPLETE, INCOMPLETE }

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Options;
-using NexoPlugin.Exceptions;
 using NexoPlugin.Services;
 using DorsaVex.Exceptions;
 using DorsaVex.Interface;
@@ -69,12 +68,12 @@ namespace DorsaVex.Services
             {
                 case ContentDocumentType.NONE:
                     throw new ObjectMappingException($"Błąd typu dokumentu ({ContentDocumentType.NONE}).");
-                case ContentDocumentType.CreateDocument:
+                case ContentDocumentType.NEW:
                     r = n.CreateDocument(document);
                     break;
-                // Update and cancel requests are both handled by CompleteDocument.
-                case ContentDocumentType.UpdateDocument:
-                case ContentDocumentType.CancelDocument:
+                // COMPLETE and INCOMPLETE requests are both handled by CompleteDocument.
+                case ContentDocumentType.COMPLETE:
+                case ContentDocumentType.INCOMPLETE:
                     r = n.CompleteDocument(document);
                     break;
             }
@@ -91,8 +90,8 @@ namespace DorsaVex.Services
         }
 
         /// <summary>
-        /// Lists every DocumentTypes name except NONE, PC, MM, MW, MP and PWP, which are not
-        /// offered to callers.
+        /// Lists every DocumentTypes name except NONE, PC, MM, MW, MP, PWP and the Optima-only PPR,
+        /// INI, WPS and WWU, which are not offered to callers.
         /// </summary>
         public List<string> GetAllowDocumentTypes()
         {
@@ -103,6 +102,10 @@ namespace DorsaVex.Services
             l.RemoveAll(d => d == "MW");
             l.RemoveAll(d => d == "MP");
             l.RemoveAll(d => d == "PWP");
+            l.RemoveAll(d => d == "PPR");
+            l.RemoveAll(d => d == "INI");
+            l.RemoveAll(d => d == "WPS");
+            l.RemoveAll(d => d == "WWU");
             return l;
         }
 
@@ -287,7 +290,7 @@ namespace DorsaVex.Services
                         xmlDoc = n.GetDocuments("AnyNumber", value, type);
                         break;
                     case "ANYNUMBERORYG":
-                        { var xx = n.GetDocuments("AnyNumberOryg", value, type); }
+                        xmlDoc = n.GetDocuments("AnyNumberOryg", value, type);
                         break;
                     case "SHOW":
                         xmlDoc = n.GetDocuments("Show", value, type);

@@ -70,8 +70,8 @@ namespace DorsaVex.Services
                 case ContentDocumentType.NEW:
                     k = n.CreateDocument(document);
                     break;
-                case ContentDocumentType.POST:
-                case ContentDocumentType.POSTANDCONFIRM:
+                case ContentDocumentType.COMPLETE:
+                case ContentDocumentType.INCOMPLETE:
                     k = n.CompleteDocument(document);
                     break;
                 default:
