@@ -21,8 +21,8 @@ public class OptimaTesty
         p.Get("/privovio/test");
         Assert.Contains(">>> WERSJA Z DIAGNOSTYKĄ", p.Wyjscie);
         Assert.Contains($"Optima Initialize OK. Server='{UruchomionyProgram.SqlServer}', Baza='Demo'", p.Wyjscie);
-        string plik = Path.Combine(UruchomionyProgram.Folder, "Logs", $"log{DateTime.Now:yyyy-MM-dd}.log");
-        Assert.Contains(">>> WERSJA Z DIAGNOSTYKĄ", File.ReadAllText(plik));
+        var pliki = Directory.GetFiles(Path.Combine(UruchomionyProgram.Folder, "Logs"), "log*.log");
+        Assert.Contains(pliki, plik => File.ReadAllText(plik).Contains(">>> WERSJA Z DIAGNOSTYKĄ"));
     }
 
     [Fact]

@@ -94,7 +94,7 @@ namespace OptimaPlugin.ModuleD
                 }
                 else if (d.DocType != DocumentTypes.INW && !string.IsNullOrEmpty(d.ContractorId))
                 {
-                    dynamic knt = Znajdz("CDN.Kontrahenci", $"Knt_Kod='{Filtr(d.ContractorId)}'");
+                    dynamic knt = Znajdz("CDN.Kontrahenci", k => (string)k.Kod == d.ContractorId);
                     if (knt == null)
                         return Wynik(false, $"BŁĄD: nie znaleziono kontrahenta o kodzie '{d.ContractorId}'.");
                     dok.Podmiot = knt;
@@ -131,7 +131,7 @@ namespace OptimaPlugin.ModuleD
             {
                 if (inwMethod != 2 && inwMethod != 3)
                     return Wynik(false, $"BŁĄD: metoda inwentaryzacji {inwMethod} nie dopisuje do arkusza AI (tylko 2 lub 3).");
-                dynamic ai = Znajdz("CDN.DokumentyHaMag", $"TrN_TrNID={trNId}");
+                dynamic ai = Znajdz("CDN.DokumentyHaMag", x => Convert.ToInt32(x.ID) == trNId);
                 if (ai == null || Convert.ToInt32(ai.TypDokumentu) != 311)
                     return Wynik(false, $"BŁĄD: nie znaleziono arkusza inwentaryzacyjnego AI o Id {trNId}.");
                 _log.LogInformation("Optima: arkusz {Nr}, metoda {M} ({Opis}), pozycji {Il}", (string)ai.NumerPelny,
@@ -176,8 +176,8 @@ namespace OptimaPlugin.ModuleD
         {
             try
             {
-                dynamic zr = Znajdz("CDN.DokumentyHaMag",
-                    $"TrN_NumerPelny='{Filtr(d.Number)}' AND TrN_MagZrdId={d.WarehouseId} AND TrN_Bufor=0 AND TrN_Anulowany=0");
+                dynamic zr = Znajdz("CDN.DokumentyHaMag", x => (string)x.NumerPelny == d.Number
+                    && Convert.ToInt32(x.MagazynZrodlowyID) == d.WarehouseId && Convert.ToInt32(x.Bufor) == 0 && Convert.ToInt32(x.Anulowany) == 0);
                 if (zr == null)
                     return Wynik(false, $"BŁĄD: nie znaleziono dokumentu '{d.Number}' w magazynie {d.WarehouseId}.");
                 int typ = Convert.ToInt32(zr.TypDokumentu);
@@ -239,22 +239,17 @@ namespace OptimaPlugin.ModuleD
             }
         }
 
-        // Item(filter) raises a COM error when no record matches, and this answers null for that.
-        private dynamic Znajdz(string obiekt, string filtr)
+        // The record of a COM collection that meets the condition, or null. The values are compared here,
+        // not put into a filter text of the collection.
+        private dynamic Znajdz(string obiekt, Func<dynamic, bool> warunek)
         {
-            try
+            foreach (dynamic rekord in Sesja.CreateObject(obiekt, null))
             {
-                return Sesja.CreateObject(obiekt, null).Item(filtr);
+                if (warunek(rekord)) return rekord;
             }
-            catch (Exception ex)
-            {
-                _log.LogWarning("Optima: {Obiekt}.Item({Filtr}) - brak rekordu ({E})", obiekt, filtr, ex.Message);
-                return null;
-            }
+            _log.LogWarning("Optima: {Obiekt} - brak rekordu", obiekt);
+            return null;
         }
-
-        // Item takes a filter text and not SQL parameters, so a quote inside a value is doubled.
-        private static string Filtr(string wartosc) => (wartosc ?? "").Replace("'", "''");
 
         private Dictionary<bool, string> Wynik(bool ok, string msg)
         {
