@@ -184,7 +184,7 @@ namespace InsERT.Moria.Sfera
                 if (d is DokumentMMP przyjecie && przyjecie.DokumentMMW != null && przyjecie.DokumentMMW.Id == 0)
                 {
                     przyjecie.DokumentMMW.MagazynDocelowy = przyjecie.Magazyn;
-                    KopiujPozycje(przyjecie, przyjecie.DokumentMMW);
+                    new PozycjeDokumentu(przyjecie.DokumentMMW).Kopiuj(przyjecie.Pozycje);
                     Dodaj(przyjecie.DokumentMMW);
                     przyjecie.DokumentZrodlowy = przyjecie.DokumentMMW;
                 }
@@ -199,7 +199,7 @@ namespace InsERT.Moria.Sfera
                 if (!nowy && d is DokumentDS && d.StatusDokumentu == Statusy.Sprzedaz_WydanoWykonano && d.DokumentPowiazany == null)
                 {
                     var wz = new DokumentWZ { Konfiguracja = Konfiguracje.WydanieZewnetrzne, Magazyn = d.Magazyn, Podmiot = d.Podmiot, DokumentZrodlowy = d };
-                    KopiujPozycje(d, wz);
+                    new PozycjeDokumentu(wz).Kopiuj(d.Pozycje);
                     Dodaj(wz);
                     d.DokumentPowiazany = wz;
                 }
@@ -245,16 +245,6 @@ namespace InsERT.Moria.Sfera
             d.Id = ++_ostatnieId;
             d.NumerWewnetrzny.PelnaSygnatura = $"{symbol} {numer}/{rok}";
             Dokumenty.Add(d);
-        }
-
-        private static void KopiujPozycje(Dokument z, Dokument cel)
-        {
-            foreach (var p in z.Pozycje)
-            {
-                var kopia = new PozycjaDokumentu { AsortymentAktualny = p.AsortymentAktualny, JednostkaMiary = p.JednostkaMiary, Ilosc = p.Ilosc, CenaEwidencyjna = p.CenaEwidencyjna };
-                kopia.Cena.NettoPrzedRabatem = p.Cena.NettoPrzedRabatem;
-                cel.Pozycje.Add(kopia);
-            }
         }
     }
 }

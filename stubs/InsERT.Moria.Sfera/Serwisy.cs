@@ -33,6 +33,13 @@ namespace InsERT.Moria.Sfera
             return pozycja;
         }
 
+        /// <summary>Adds copies of the given positions, in their units and at their prices.</summary>
+        internal void Kopiuj(IEnumerable<PozycjaDokumentu> pozycje)
+        {
+            foreach (var p in pozycje)
+                Dodaj(p.AsortymentAktualny, p.Ilosc, p.JednostkaMiary).Cena.NettoPrzedRabatem = p.Cena.NettoPrzedRabatem;
+        }
+
         /// <summary>Takes the assortment's current unit and registry price into the position.</summary>
         public void AktualizujAsortyment(PozycjaDokumentu pozycja)
         {
@@ -100,8 +107,7 @@ namespace InsERT.Moria.Sfera
             Dane.DokumentZrodlowy = zrodlo;
             Dane.Magazyn = zrodlo.Magazyn;
             Dane.Podmiot = zrodlo.Podmiot;
-            foreach (var p in pozycje)
-                Pozycje.Dodaj(p.AsortymentAktualny, p.Ilosc, p.JednostkaMiary).Cena.NettoPrzedRabatem = p.Cena.NettoPrzedRabatem;
+            Pozycje.Kopiuj(pozycje);
         }
 
         public void Dispose() { }
