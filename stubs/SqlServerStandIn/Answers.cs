@@ -178,29 +178,39 @@ internal static class Answers
     private static bool Like(string value, string pattern) =>
         value != null && Regex.IsMatch(value, "^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", IC);
 
-    /// <summary>Every "expr as Alias" outside string literals: the alias, the expression without
+    /// <summary>Every "expr as Alias" outside string literals and outside parenthesised subqueries with
+    /// their own FOR XML (whose aliases name that subquery's items): the alias, the expression without
     /// whitespace (lower case), and the literal's text when the expression is one string literal.</summary>
     private static List<(string Alias, string Expr, string Literal)> Aliases(string sql)
     {
+        var nested = Regex.Matches(sql, @"\bfor\s+xml\b", IC).Select(x => (From: Opening(sql, x.Index, false), To: x.Index)).Where(n => n.From >= 0).ToList();
         var list = new List<(string, string, string)>();
         foreach (Match m in Regex.Matches(sql, @"\bas\s+(?:\[([^\]]+)\]|(\w+))", IC))
         {
-            if (sql[..m.Index].Count(c => c == '\'') % 2 == 1) continue;
-            int i = m.Index - 1, depth = 0;
-            for (; i >= 0; i--)
-            {
-                char c = sql[i];
-                if (c == '\'') { i = i > 0 ? sql.LastIndexOf('\'', i - 1) : -1; if (i < 0) break; }
-                else if (c == ')') depth++;
-                else if (c == '(' && depth-- == 0) break;
-                else if (c == ',' && depth == 0) break;
-            }
+            if (sql[..m.Index].Count(c => c == '\'') % 2 == 1 || nested.Any(n => n.From < m.Index && m.Index < n.To)) continue;
+            int i = Opening(sql, m.Index, true);
             string expr = Regex.Replace(sql[(i + 1)..m.Index].Trim(), @"^select\s+(top\s*\(?\s*\d+\s*\)?\s+)?", "", IC).Trim();
             var literal = Regex.Match(expr, @"^N?'((?:[^']|'')*)'$");
             string alias = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
             list.Add((alias, Regex.Replace(expr, @"\s+", "").ToLowerInvariant(), literal.Success ? literal.Groups[1].Value.Replace("''", "'") : null));
         }
         return list;
+    }
+
+    /// <summary>The index of the unclosed '(' before a position (or of a ',' at its level, when asked),
+    /// outside string literals; -1 when none.</summary>
+    private static int Opening(string sql, int index, bool comma)
+    {
+        int depth = 0;
+        for (int i = index - 1; i >= 0; i--)
+        {
+            char c = sql[i];
+            if (c == '\'') { i = i > 0 ? sql.LastIndexOf('\'', i - 1) : -1; if (i < 0) break; }
+            else if (c == ')') depth++;
+            else if (c == '(' && depth-- == 0) return i;
+            else if (comma && c == ',' && depth == 0) return i;
+        }
+        return -1;
     }
 
     /// <summary>Adds to an item copy each alias it lacks: a literal's text, or the value of another

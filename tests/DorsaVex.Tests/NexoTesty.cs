@@ -109,11 +109,11 @@ public class NexoTesty
     }
 
     [Theory]
-    [InlineData("1", "ZK 2/2026|ZK 1/2026|PZ 1/2026|WZ 2/2026|WZ 1/2026|FS 2/2026|FS 1/2026")]
-    [InlineData("anynumber/1/FS", "FS 2/2026|FS 1/2026")]
-    [InlineData("anynumberoryg/2/FV/123", "FZ 1/2026")]
-    [InlineData("contractor/1/beta", "ZK 2/2026|WZ 2/2026|FS 1/2026")]
-    [InlineData("date/2/20261201", "ZD 1/2026|PW 1/2026")]
+    [InlineData("1", "ZK 1/2026|PZ 1/2026|WZ 2/2026|FS 1/2026")]
+    [InlineData("anynumber/1/FS", "FS 1/2026")]
+    [InlineData("anynumberoryg/1/WZ/777", "PZ 1/2026")]
+    [InlineData("contractor/1/beta", "WZ 2/2026|FS 1/2026")]
+    [InlineData("date/2/20261201", "ZD 1/2026")]
     public void Dokumenty_Wyszukiwanie(string adres, string numery)
     {
         var d = Get("/privovio/documents/" + adres);
@@ -134,6 +134,10 @@ public class NexoTesty
         Assert.Equal("5900000000011, *", (string)poz[0]!["barcode"]!);
         Assert.Equal("5900000000011|5900000000028", (string)poz[0]!["description"]!);
         Assert.Equal("5900000000035", (string)poz[1]!["barcode"]!);
+        // One position: the document still answers it as a list of one.
+        var jedna = Get($"/privovio/documents/{klucz}/1/WZ 2/2026")["privovioProducts"]!.Single();
+        Assert.Equal("CUKIER", (string)jedna["symbol"]!);
+        Assert.Equal(3.00m, (decimal)jedna["quantity"]!);
     }
 
     [Theory]

@@ -100,6 +100,12 @@ public class OptimaTesty
         Assert.Equal(12.00m, (decimal)mleko["price"]!);
         Assert.Equal("5900000000011, *", (string)mleko["barcode"]!);
         Assert.Equal("5900000000011|5900000000028", (string)mleko["description"]!);
+        // One position: the document still answers it as a list of one.
+        var cukier = Get("/privovio/documents/number/1/PZ/1/2026")["privovioProducts"]!.Single();
+        Assert.Equal("CUKIER", (string)cukier["symbol"]!);
+        Assert.Equal(10.00m, (decimal)cukier["quantity"]!);
+        var woda = Get("/privovio/documents/showic/2/WZ/1/2026")["privovioProducts"]!.Single();
+        Assert.Equal("5900000000073|5900000000080", (string)woda["description"]!);
     }
 
     [Fact]
