@@ -17,11 +17,11 @@ public static class NexoWersjaChecker
     {
         try
         {
-            // Values are put into the string as they are, so a ';' in the password changes how the
-            // connection string is parsed.
-            var cs =
-                $"data source={serwer};user id={login};password={pass};" +
-                $"initial catalog={bazaSql};Connect Timeout=5";
+            var cs = new SqlConnectionStringBuilder
+            {
+                DataSource = serwer ?? "", UserID = login ?? "", Password = pass ?? "",
+                InitialCatalog = bazaSql ?? "", ConnectTimeout = 5
+            }.ConnectionString;
 
             using var conn = new SqlConnection(cs);
             conn.Open();
@@ -43,7 +43,7 @@ public static class NexoWersjaChecker
         {
             // The Connect Timeout is left out of this string, so diagnostics see a string that
             // differs from the one used.
-            var conStr = $"data source={serwer};user id={login};password={pass};initial catalog={bazaSql}";
+            var conStr = new SqlConnectionStringBuilder { DataSource = serwer ?? "", UserID = login ?? "", Password = pass ?? "", InitialCatalog = bazaSql ?? "" }.ConnectionString;
             var (msg, _) = WelneVanShared.Helper.SqlHelper.ZdiagnozujSqlBlad(sqlEx, conStr);
             return $"({msg})";
         }

@@ -161,6 +161,7 @@ internal static class Answers
             case "name": return Like(Child(item, "Name") ?? Child(item, "ContractorName"), value);
             case "symbol": return Like(Child(item, "Symbol"), value);
             case "nip": return Like(Child(item, "NIP"), value);
+            case "contrtype": return Like(Child(item, "Grupa"), value);
             case "ean": return Like(Child(item, "Barcode"), value);
             case "number":
             case "anynumber": return Like(Child(item, "Number"), value);

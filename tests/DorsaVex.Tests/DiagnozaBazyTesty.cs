@@ -66,6 +66,7 @@ public class DiagnozaBazyTesty
         var nexo = new NexoService(NullLogger<NexoService>.Instance);
         nexo.Initialize(UruchomionyProgram.SqlServer, "Demo", "sa", "zle", "Szef", "robocze", "Podstawowy", "", "", "");
         Assert.Equal("<error>Błąd SQL (login/hasło)</error>", nexo.GetWarehouses("").OuterXml);
+        Assert.DoesNotContain("zle", nexo.DbTest());
         var optima = new OptimaService(NullLogger<OptimaService>.Instance);
         optima.Initialize(Polaczenie(UruchomionyProgram.SqlServer, "Brak", "sa", "Demo123!"), "ADMIN", "", "Demo", "", "", "", "", "", "", "11111", true, false, false, 1);
         Assert.Equal("<error>Błąd SQL (baza niedostępna)</error>", optima.GetContractors("NAME", "a").OuterXml);

@@ -50,6 +50,7 @@ public class NexoTesty
     {
         string odp = p.Get("/privovio/test");
         Assert.Contains("baza:Nexo_Demo; stan:Open; testowy odczyt ilości magazynów: 3;", odp);
+        Assert.DoesNotContain("Demo123!", odp);
     }
 
     [Fact]
@@ -65,6 +66,7 @@ public class NexoTesty
     [InlineData("SYMBOL/AM", "Gamma Dostawy S.A.")]
     [InlineData("NIP/779", "Sklep Beta")]
     [InlineData("", "Hurtownia Alfa Sp. z o.o.|Sklep Beta|Jan Kowalski|Gamma Dostawy S.A.")]
+    [InlineData("NAME/a/Dostawcy", "Hurtownia Alfa Sp. z o.o.|Gamma Dostawy S.A.")]
     public void Kontrahenci_PoKluczu(string klucz, string nazwy)
     {
         var k = Get("/privovio/contractors/" + klucz);
@@ -219,6 +221,10 @@ public class NexoTesty
         Assert.Equal("Błąd kompletacji dokumentu FZ 1/2026: wystawiono już dokument powiązany.", Dokument(Kompletacja("FZ", "FZ 1/2026", "COMPLETE", 2)));
         Assert.Equal("Błąd kompletacji dokumentu ZK 2/2026: dokument jest już zamkniety.", Dokument(Kompletacja("ZK", "ZK 2/2026", "COMPLETE")));
         Assert.Equal("Błąd kompletacji dokumentu FS 2/2026: wystawiono już dokument powiązany.", Dokument(Kompletacja("FS", "FS 2/2026", "COMPLETE")));
+        // A faktura that cannot be saved leaves its PZ or WZ in place, so the next try finds it again.
+        foreach (var (typ, numer) in new[] { ("PZ", "PZ 2/2026"), ("WZ", "WZ 3/2026") })
+            for (int i = 0; i < 2; i++)
+                Assert.Equal("Błąd w rozliczeniu dokumentu: Pozycje", Dokument(Kompletacja(typ, numer, "COMPLETE")));
     }
 
     [Theory]

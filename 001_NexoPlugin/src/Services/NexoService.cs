@@ -104,7 +104,7 @@ namespace NexoPlugin.Services
                 };
 
             var statusyDokumentow = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IStatusyDokumentow>();
-            var deklaracja = dokumentySprzedazy.Znajdz(dokument);
+            using var deklaracja = dokumentySprzedazy.Znajdz(dokument);
 
             deklaracja.Dane.StatusDokumentu = statusyDokumentow.DaneDomyslne.Sprzedaz_WydanoWykonano;
 
@@ -257,7 +257,7 @@ namespace NexoPlugin.Services
                     { "ERROR", "Błąd kompletacji dokumentu " + doc.Number + ": wystawiono już dokument powiązany." }
                 };
 
-            var deklaracja = dokumentyZakupu.Znajdz(dokument);
+            using var deklaracja = dokumentyZakupu.Znajdz(dokument);
 
             var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
             var konfiguracjaPZ = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne;
@@ -844,7 +844,7 @@ namespace NexoPlugin.Services
                     { "ERROR", "Błąd kompletacji dokumentu " + doc.Number + ": wystawiono już dokument powiązany." }
                 };
 
-            var deklaracja = dokumnetyPZ.Znajdz(dokument);
+            using var deklaracja = dokumnetyPZ.Znajdz(dokument);
 
             var asortymenty = sfera.PodajObiektTypu<InsERT.Moria.Asortymenty.IAsortymenty>();
 
@@ -874,7 +874,7 @@ namespace NexoPlugin.Services
 
                 nowyDokument.Platnosci.DodajDomyslnaPlatnoscNatychmiastowaNaKwoteDokumentu();
 
-                if (deklaracja.Usun() && nowyDokument.Zapisz())
+                if (nowyDokument.Zapisz() && deklaracja.Usun())
                 {
                     return new Dictionary<string, string>() {
                     { "OK", "Rozliczono dokumentem " + nowyDokument.Dane.NumerWewnetrzny.PelnaSygnatura }
@@ -1031,7 +1031,7 @@ namespace NexoPlugin.Services
                 return new Dictionary<string, string>() {
                     { "ERROR", "Błąd kompletacji dokumentu " + doc.Number + ": wystawiono już dokument powiązany." }
                 };
-            var deklaracja = dokumnetyWZ.Znajdz(dokument);
+            using var deklaracja = dokumnetyWZ.Znajdz(dokument);
 
             var asortymenty = sfera.PodajObiektTypu<InsERT.Moria.Asortymenty.IAsortymenty>();
 
@@ -1064,7 +1064,7 @@ namespace NexoPlugin.Services
 
                 nowyDokument.Platnosci.DodajDomyslnaPlatnoscNatychmiastowaNaKwoteDokumentu();
 
-                if (deklaracja.Usun() && nowyDokument.Zapisz())
+                if (nowyDokument.Zapisz() && deklaracja.Usun())
                 {
                     return new Dictionary<string, string>() {
                     { "OK", "Rozliczono dokumentem " + nowyDokument.Dane.NumerWewnetrzny.PelnaSygnatura }
@@ -1166,7 +1166,7 @@ namespace NexoPlugin.Services
                     { "ERROR", "Błąd kompletacji dokumentu " + doc.Number + ": dokument jest już zamkniety." }
                 };
 
-            var deklaracja = dokumnetyZD.Znajdz(dokument);
+            using var deklaracja = dokumnetyZD.Znajdz(dokument);
 
             var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
             var konfiguracjaPZ = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne;
@@ -1301,7 +1301,7 @@ namespace NexoPlugin.Services
                     { "ERROR", "Błąd kompletacji dokumentu " + doc.Number + ": dokument jest już zamkniety." }
                 };
 
-            var deklaracja = dokumnetyZK.Znajdz(dokument);
+            using var deklaracja = dokumnetyZK.Znajdz(dokument);
 
             var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
             var konfiguracjaWZ = konfigurajca.DaneDomyslne.WydanieZewnetrzne;
@@ -1388,7 +1388,7 @@ namespace NexoPlugin.Services
                 Produkt = InsERT.Mox.Product.ProductId.Subiekt
             };
 
-            sqlConnString = $"data source={serwer};user id={sqlLogin};password={sqlPass};initial catalog={db};Encrypt=False;TrustServerCertificate=True;Persist Security Info=true";
+            sqlConnString = new SqlConnectionStringBuilder { DataSource = serwer ?? "", UserID = sqlLogin ?? "", Password = sqlPass ?? "", InitialCatalog = db, Encrypt = false, TrustServerCertificate = true, PersistSecurityInfo = false }.ConnectionString;
             priceListName = cennik;
             contractorTypeDefault = grupy;
         }
@@ -1410,6 +1410,7 @@ namespace NexoPlugin.Services
                 if (sqlConn != null && sqlConn.State == System.Data.ConnectionState.Open)
                     return true;
 
+                sqlConn?.Dispose();
                 sqlConn = new SqlConnection(sqlConnString);
                 sqlConn.Open();
                 _lastDbError = "";
@@ -1489,7 +1490,7 @@ namespace NexoPlugin.Services
                                 left join ModelDanychContainer.Grupy g on g.Id = pg.Grupy_Id ";
             }
             if (contrType == "") { isWhere = @"where p.Aktywny = 1 "; }
-            else { isWhere = string.Format(@"where p.Aktywny = 1 and {0} ", contrType); }
+            else { isWhere = @"where p.Aktywny = 1 and g.Nazwa = @contrType "; }
             string s55 = "";
             switch (key)
             {
@@ -1520,6 +1521,7 @@ namespace NexoPlugin.Services
             {
                 if (key.ToUpper() == "NAME" && arg != "") { command.Parameters.AddWithValue("@strname", arg); }
                 if (key.ToUpper() == "SYMBOL" && arg != "") { command.Parameters.AddWithValue("@strname", arg); }
+                if (contrType != "") { command.Parameters.AddWithValue("@contrType", contrType); }
                 switch (key)
                 {
                     case "NAME": command.Parameters.AddWithValue("@name", "%" + arg + "%"); break;
@@ -1550,16 +1552,18 @@ namespace NexoPlugin.Services
 
         public string DbTest()
             {
+                var polaczenie = new SqlConnectionStringBuilder(sqlConnString);
+                polaczenie.Remove("Password");
                 if (!isDBopen())
                     return $"baza:{sqlConn.Database}; stan:{sqlConn.State}; " +
-                           $"connectionString:{sqlConn.ConnectionString}";
+                           $"connectionString:{polaczenie.ConnectionString}";
 
                 using var cmd = new SqlCommand(
                     "SELECT COUNT(*) FROM ModelDanychContainer.Magazyny", sqlConn);
                 int cnt = (int)cmd.ExecuteScalar();
                 return $"baza:{sqlConn.Database}; stan:{sqlConn.State}; " +
                        $"testowy odczyt ilości magazynów: {cnt}; " +
-                       $"connectionString:{sqlConn.ConnectionString}";
+                       $"connectionString:{polaczenie.ConnectionString}";
             }
 
         public XmlDocument GetWarehouses(string name)
@@ -1577,10 +1581,12 @@ namespace NexoPlugin.Services
 
             using (SqlCommand command = new(s5 + isWhere + s55, sqlConn))
             {
-                XmlReader reader = command.ExecuteXmlReader();
-                if (reader.Read())
+                using (XmlReader reader = command.ExecuteXmlReader())
                 {
-                    items.Load(reader);
+                    if (reader.Read())
+                    {
+                        items.Load(reader);
+                    }
                 }
             }
 
@@ -2034,6 +2040,7 @@ FOR XML path('Info'), ELEMENTS, TYPE
                 }
                 catch (Exception ex)
                 {
+                    _log.LogError(ex, "Nexo GetProducts: wyjątek");
                     items.LoadXml("<error>Niedozwolony znak ASCII w produkcie - patrz logi</error>");
                 }
 

@@ -23,8 +23,11 @@ namespace DorsaVex.Services
             bool w(string k) => bool.TryParse(u(k), out var b) && b;
             int y(string k, int def) => int.TryParse(u(k), out var i) ? i : def;
 
-            string sqlConnectionString = $"data source={s.SqlServer};user id={s.SqlLogin};password={s.SqlPassword};" +
-                $"initial catalog={s.DataBase};Encrypt=False;TrustServerCertificate=True;Persist Security Info=true";
+            string sqlConnectionString = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
+            {
+                DataSource = s.SqlServer ?? "", UserID = s.SqlLogin ?? "", Password = s.SqlPassword ?? "",
+                InitialCatalog = s.DataBase ?? "", Encrypt = false, TrustServerCertificate = true, PersistSecurityInfo = true
+            }.ConnectionString;
 
             n.Initialize(
                 sqlConnectionString,
