@@ -195,8 +195,7 @@ internal class Program
 
             app.UseCors(x => x.AllowAnyMethod()
                 .AllowAnyHeader()
-                .SetIsOriginAllowed(origin => true)
-                .AllowCredentials());
+                .AllowAnyOrigin());
 
             // Middleware łapie wyjątki z pluginów Nexo/Optima
             app.Use(async (context, next) =>
@@ -245,6 +244,10 @@ internal class Program
                 Console.WriteLine();
                 Console.WriteLine("Naciśnij dowolny klawisz, aby zakończyć...");
                 Console.ReadKey();
+            }
+            else
+            {
+                LogManager.GetCurrentClassLogger().Fatal(ex, "Wystąpił krytyczny błąd");
             }
         }
     }

@@ -29,6 +29,12 @@ public class NexoTesty
     {
         Assert.Equal("healthy", (string)Get("/")["status"]!);
         Assert.Equal("DorsaVex", (string)Get("/health")["service"]!);
+        // A foreign site's page may read the answer, but without the browser's credentials.
+        var zapytanie = new HttpRequestMessage(HttpMethod.Get, "/health");
+        zapytanie.Headers.Add("Origin", "http://obca.example");
+        var odp = p.Http.Send(zapytanie);
+        Assert.Equal("*", odp.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.False(odp.Headers.Contains("Access-Control-Allow-Credentials"));
     }
 
     [Fact]

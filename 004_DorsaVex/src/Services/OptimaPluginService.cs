@@ -145,7 +145,7 @@ namespace DorsaVex.Services
                             var parts = value.Split('/');
                             var warehouse = parts.Length > 0 ? parts[0] : "";
                             var fromEan = string.Join("/", parts.Skip(1));
-                            xmlDoc = n.GetProducts(url, "WAREHOUSE+EAN", warehouse, fromEan);
+                            xmlDoc = n.GetProducts(url, "WAREHOUSE+FROMEAN", warehouse, fromEan);
                             break;
                         }
 
