@@ -67,8 +67,7 @@ namespace OptimaPlugin.Services
             List<int> ints = new List<int>();
             // The filter is a five-character 0/1 mask whose positions map, in order, to document
             // classes 301, 302, 305, 306 and 307. Classes 308 and 309 are always added. A string
-            // of any other length leaves the list empty, and the IN (...) clause in GetDocuments
-            // then has no values.
+            // of any other length adds none of the first five.
             if (documentsFilterVal.Length == 5)
             {
                 if (documentsFilterVal[0] == '1') ints.Add(301);
@@ -76,8 +75,8 @@ namespace OptimaPlugin.Services
                 if (documentsFilterVal[2] == '1') ints.Add(305);
                 if (documentsFilterVal[3] == '1') ints.Add(306);
                 if (documentsFilterVal[4] == '1') ints.Add(307);
-                ints.Add(308); ints.Add(309);
             }
+            ints.Add(308); ints.Add(309);
             // This is concatenated straight into the SQL of GetDocuments. It only ever holds
             // integers produced here.
             documentsFilter = String.Join(",", ints);
@@ -163,20 +162,20 @@ namespace OptimaPlugin.Services
                     // Uzupełnij produkty bez symbolu
                     List<Product> katalog = new List<Product>();
                     // Products without a symbol are added to the ERP catalogue first, using the
-                    // barcode as symbol and "SZT" as unit. Any product whose add does not return
-                    // "OK" is dropped from the document silently.
+                    // barcode as symbol and "SZT" as unit. A product whose add does not return
+                    // "OK" stops the document with the reason.
                     foreach (Product p in doc.PrivovioProducts)
                     {
                         if (p.Symbol == null)
                         {
                             Product pN = new Product() { Name = p.Name, Barcode = p.Barcode, Symbol = p.Barcode, Jm = "SZT", PriceZak = p.PriceZak, Quantity = p.Quantity };
-                            if (biznes.DodajNowyTowar(pN) == "OK") katalog.Add(pN);
+                            string dodano = biznes.DodajNowyTowar(pN);
+                            if (dodano != "OK") return Err("ERP Optima: " + dodano);
+                            katalog.Add(pN);
                         }
                         else katalog.Add(p);
                     }
                     doc.PrivovioProducts = katalog;
-                    // This can be reached when every product lacked a symbol and none could be
-                    // added.
                     if (doc.PrivovioProducts.Count == 0)
                         return Err("ERP Optima: brak pozycji po przetworzeniu towarów.");
 
@@ -286,7 +285,7 @@ namespace OptimaPlugin.Services
                 {
                     try { result = body(); }
                     catch (Exception ex) { result = Err(ex.Message); }
-                    finally { done.Set(); }
+                    finally { try { done.Set(); } catch (ObjectDisposedException) { } }
                 }));
                 // The apartment state must be set before Start. It cannot be changed on a running
                 // thread. Where the system has no COM it stays unset instead of throwing.
@@ -297,7 +296,7 @@ namespace OptimaPlugin.Services
                 t.Start();
                 // After the timeout the worker keeps running and may still finish its SDK
                 // operation. Only the caller stops waiting. Leaving the using block disposes the
-                // event while the worker may still call Set on it.
+                // event, so the worker's late Set is skipped.
                 if (!done.WaitOne(OperationTimeoutMs)) return Err("timeOut");
                 return result;
             }
@@ -421,7 +420,7 @@ namespace OptimaPlugin.Services
                                 where Mag_NieAktywny = 0 and (Mag_Typ = 1 or Mag_Typ = 4)  
                                 ORDER BY Mag_MagId FOR XML path('PrivovioWarehouseItems'), root('PrivovioWarehoses')", sqlConn))
             {
-                XmlReader r = cmd.ExecuteXmlReader();
+                using XmlReader r = cmd.ExecuteXmlReader();
                 // With no rows, the XmlDocument stays empty and the count below is 0.
                 if (r.Read()) XmlDoc.Load(r);
             }
@@ -498,6 +497,7 @@ namespace OptimaPlugin.Services
                 catch (Exception ex)
                 {
                     _log.LogError(ex, "Optima GetContractors: wyjątek SQL");
+                    XmlDoc.LoadXml("<error>Błąd zapytania - patrz logi</error>");
                 }
             }
             int il = XmlDoc.ChildNodes.Count > 0 ? XmlDoc.ChildNodes[0].ChildNodes.Count : XmlDoc.ChildNodes.Count;
@@ -1017,6 +1017,7 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                         catch (Exception ex)
                         {
                             _log.LogError(ex, "Optima GetDocuments: błąd korekty INCOMPLETE");
+                            XmlDoc.LoadXml("<error>Błąd korekty ilości wydanych - patrz logi</error>");
                         }
                     }
                 }
