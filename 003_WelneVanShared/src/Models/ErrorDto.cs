@@ -18,8 +18,9 @@ public class ErrorDto
 
   /// <summary>
   /// Parses Info as XML on every read and returns a new document each time; any Info that is not
-  /// well-formed XML makes the getter throw.
+  /// well-formed XML makes the getter throw; JSON serialization of the DTO leaves it out.
   /// </summary>
+  [JsonIgnore]
   public XmlDocument getXmlDoc
   {
     get
