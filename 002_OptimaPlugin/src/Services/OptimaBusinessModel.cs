@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using WelneVanShared.Models;
-using OptimaPlugin.ModuleD;
+using OptimaPlugin.SDK;
 using OptimaPlugin.SDKModel;
 
 namespace OptimaPlugin.Services

@@ -1,6 +1,4 @@
-using static OptimaPlugin.ModuleD.Session;
-
-namespace OptimaPlugin.ModuleD
+namespace OptimaPlugin.SDK
 {
     public class Session
     {

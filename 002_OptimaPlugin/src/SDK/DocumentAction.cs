@@ -8,7 +8,7 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using WelneVanShared.Models;
 
-namespace OptimaPlugin.ModuleD
+namespace OptimaPlugin.SDK
 {
     public class DocumentAction : Session
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 
-namespace OptimaPlugin.ModuleD
+namespace OptimaPlugin.SDK
 {
     public class Logowanie
     {
