@@ -18,8 +18,6 @@ namespace OptimaPlugin.Services
     /// </summary>
     public class OptimaService
     {
-        // --- Część 1: Infrastruktura (pola, Initialize, połączenie, maska, helpery) ---
-
         private SqlConnection sqlConn;
         private const int OperationTimeoutMs = 3_600_000; // 1h
         /// <summary>
@@ -88,9 +86,7 @@ namespace OptimaPlugin.Services
             inwMethod = (inwMethodVal > 0 && inwMethodVal <= 3) ? inwMethodVal : 1;
 
             _log.LogInformation("Optima Initialize OK. Server='{S}', Baza='{D}', SqlLogin='{L}'",
-                new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(sqlConnString).DataSource,
-                new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(sqlConnString).InitialCatalog,
-                new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(sqlConnString).UserID);
+                builder.DataSource, builder.InitialCatalog, builder.UserID);
             // The resolver has to be initialised with the API path before any SDK type is loaded,
             // which first happens in CreateDocument or CompleteDocument.
             OptimaAssemblyResolver.Initialize(apiPath);
@@ -145,7 +141,6 @@ namespace OptimaPlugin.Services
                 return false;
             }
         }
-        // --- Część 2: Operacje dokumentów przez SDK Optima ---
         public Dictionary<string, string> CreateDocument(PrivovioDocument doc)
         {
             var wal = WalidujCreate(doc);
@@ -354,32 +349,32 @@ namespace OptimaPlugin.Services
                         return null;
                     }
                     // Maska: 17 modułów (0/1) w indeksach 0-16 dla: KP,KH,KHP,ST,FA,MAG,PK,PKXL,CRM,ANL,DET,BIU,SRW,OBD,KB,KBP,HAP
-                    int F(string col) { try { return r[col] == DBNull.Value ? 0 : Convert.ToInt32(r[col]); } catch { return 0; } }
+                    int Kolumna(string col) { try { return r[col] == DBNull.Value ? 0 : Convert.ToInt32(r[col]); } catch { return 0; } }
                     // The order here sets the mask indexes 0..16 and must match nazwyStare and the
                     // order given in the summary.
                     var modules = new int[]
                     {
-                        F("Ope_ModulKP"), F("Ope_ModulKH"), F("Ope_ModulKHP"), F("Ope_ModulST"), F("Ope_ModulFA"),
-                        F("Ope_ModulMAG"), F("Ope_ModulPK"), F("Ope_ModulPKXL"), F("Ope_ModulCRM"), F("Ope_ModulANL"),
-                        F("Ope_ModulDET"), F("Ope_ModulBIU"), F("Ope_ModulSRW"), F("Ope_ModulOBD"), F("Ope_ModulKB"),
-                        F("Ope_ModulKBP"), F("Ope_ModulHAP")
+                        Kolumna("Ope_ModulKP"), Kolumna("Ope_ModulKH"), Kolumna("Ope_ModulKHP"), Kolumna("Ope_ModulST"), Kolumna("Ope_ModulFA"),
+                        Kolumna("Ope_ModulMAG"), Kolumna("Ope_ModulPK"), Kolumna("Ope_ModulPKXL"), Kolumna("Ope_ModulCRM"), Kolumna("Ope_ModulANL"),
+                        Kolumna("Ope_ModulDET"), Kolumna("Ope_ModulBIU"), Kolumna("Ope_ModulSRW"), Kolumna("Ope_ModulOBD"), Kolumna("Ope_ModulKB"),
+                        Kolumna("Ope_ModulKBP"), Kolumna("Ope_ModulHAP")
                     };
-                    bool isAdmin = F("Ope_Administrator") == 1;
-                    bool isInactive = F("Ope_Nieaktywny") == 1;
+                    bool isAdmin = Kolumna("Ope_Administrator") == 1;
+                    bool isInactive = Kolumna("Ope_Nieaktywny") == 1;
                     // Lista modulow zaznaczonych (do sensownego logowania)
                     var nazwyStare = new[] { "KP", "KH", "KHP", "ST", "FA", "MAG", "PK", "PKXL", "CRM", "ANL", "DET", "BIU", "SRW", "OBD", "KB", "KBP", "HAP" };
                     var wlaczone = new List<string>();
                     for (int i = 0; i < modules.Length; i++) if (modules[i] == 1) wlaczone.Add(nazwyStare[i]);
 
                     // Nowe moduły (2026) - kolumny w CDN.Operatorzy
-                    var podstawowy       = F("Ope_ModulPodstawowy");
-                    var logBasic         = F("Ope_ModulLogistykaBasic");
-                    var logPro           = F("Ope_ModulLogistykaPro");
-                    var logProHAP        = F("Ope_ModulLogistykaProHAP");
-                    var logSRW           = F("Ope_ModulLogistykaProSRW");
-                    var finBasic         = F("Ope_ModulFinanseBasic");
-                    var retailBasic      = F("Ope_ModulRetailBasic");
-                    var retailPro        = F("Ope_ModulRetailPro");
+                    var podstawowy       = Kolumna("Ope_ModulPodstawowy");
+                    var logBasic         = Kolumna("Ope_ModulLogistykaBasic");
+                    var logPro           = Kolumna("Ope_ModulLogistykaPro");
+                    var logProHAP        = Kolumna("Ope_ModulLogistykaProHAP");
+                    var logSRW           = Kolumna("Ope_ModulLogistykaProSRW");
+                    var finBasic         = Kolumna("Ope_ModulFinanseBasic");
+                    var retailBasic      = Kolumna("Ope_ModulRetailBasic");
+                    var retailPro        = Kolumna("Ope_ModulRetailPro");
                     var wlaczoneNowe     = new List<string>();
                     if (podstawowy       == 1) wlaczoneNowe.Add("Podstawowy");
                     if (logBasic         == 1) wlaczoneNowe.Add("LogistykaBasic");
@@ -407,7 +402,6 @@ namespace OptimaPlugin.Services
             }
         }
 
-        // --- Część 3: Get* (SQL bezpośrednio) + TestDb ---
         public XmlDocument GetWarehouses(string name = "")
         {
             XmlDocument XmlDoc = new XmlDocument();
@@ -505,18 +499,18 @@ namespace OptimaPlugin.Services
             return XmlDoc;
         }
 
-        public XmlDocument GetProducts(string privovio, string key = "", string val1 = "", string val2 = "")
+        public XmlDocument GetProducts(string url, string key = "", string val1 = "", string val2 = "")
         {
             // "PRIVOVIO" or an unparseable type leaves dt as 0. Only the purchase document types
             // listed below switch to net purchase prices.
             DocumentTypes dt = 0;
             try
             {
-                if (privovio.ToUpper() != "PRIVOVIO")
+                if (url.ToUpper() != "PRIVOVIO")
                 {
                     // Anything after the first "." is ignored, so "FZ.x" parses as FZ.
-                    privovio = privovio.Split('.')[0];
-                    dt = (DocumentTypes)Enum.Parse(typeof(DocumentTypes), privovio);
+                    url = url.Split('.')[0];
+                    dt = (DocumentTypes)Enum.Parse(typeof(DocumentTypes), url);
                 }
             }
             catch { }
@@ -869,17 +863,15 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                         // Rows repeat once per EAN because of the TwrEan join. This pass merges
                         // them per Id;EAN key: quantities are summed and the highest price is
                         // kept. For example, 2.00 and 3.00 at prices 10 and 12 become 5.00 at 12.
-                        var d1 = new Dictionary<string, Temp1>();
+                        var d1 = new Dictionary<string, SumaPozycji>();
                         foreach (XmlNode x1 in nl)
                         {
                             string twr = x1["Id"]?.FirstChild?.Value ?? "", ean = x1["EAN"]?.FirstChild?.Value ?? "";
-                            decimal quantity; quantity = default(decimal);
-                            decimal price; price = default(decimal);
                             string q = x1["Quantity"]?.FirstChild?.Value ?? "0", p = x1["Price"]?.FirstChild?.Value ?? "0";
                             // A row whose quantity or price fails to parse is left out of the
                             // totals, is never written back to, and is still counted for
                             // de-duplication.
-                            if (decimal.TryParse(q.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out quantity) && decimal.TryParse(p.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out price))
+                            if (decimal.TryParse(q.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out decimal quantity) && decimal.TryParse(p.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out decimal price))
                             {
                                 string key2 = twr + ";" + ean;
                                 if (d1.ContainsKey(key2))
@@ -887,7 +879,7 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                                     d1[key2].quantity = d1[key2].quantity + quantity;
                                     if (d1[key2].price < price) d1[key2].price = price;
                                 }
-                                else d1.Add(key2, new Temp1() { quantity = quantity, price = price });
+                                else d1.Add(key2, new SumaPozycji() { quantity = quantity, price = price });
                             }
                             else _log.LogWarning("Optima GetDocuments: błąd quantity parse {Q}", q);
                         }
@@ -997,16 +989,14 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                                         string twr = xi["Id"]?.FirstChild?.Value ?? "";
                                         if (pozDict.ContainsKey(twr))
                                         {
-                                            decimal ppl; ppl = default(decimal);
                                             // Only a positive issued amount is subtracted. For
                                             // example, an ordered 10.00 with 4.00 issued becomes
                                             // 6.00. The result may go negative if more was issued
                                             // than ordered.
-                                            if (decimal.TryParse(pozDict[twr].ToString().Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out ppl) && ppl > 0)
+                                            if (decimal.TryParse(pozDict[twr].ToString().Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out decimal ppl) && ppl > 0)
                                             {
                                                 var xit = xi["Quantity"]?.FirstChild;
-                                                decimal quantity; quantity = default(decimal);
-                                                if (xit != null && decimal.TryParse(xit.Value.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out quantity))
+                                                if (xit != null && decimal.TryParse(xit.Value.Replace(" ", "").Replace(',', '.'), NumberStyles.Any, provider, out decimal quantity))
                                                     xit.Value = (quantity - ppl).ToString("0.00").Replace(',', '.');
                                             }
                                         }
@@ -1051,7 +1041,7 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
         /// <summary>
         /// This holds the running totals used to merge duplicate document positions.
         /// </summary>
-        internal class Temp1
+        internal class SumaPozycji
         {
             public decimal quantity { get; set; }
             public decimal price { get; set; }
