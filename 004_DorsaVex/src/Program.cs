@@ -87,12 +87,12 @@ internal class Program
             if (connectionPluginSettings.PluginName?.ToUpper() == "NEXO")
             {
                 var logger = LogManager.GetCurrentClassLogger();
-                var zrodlowaSqlPath = connectionPluginSettings.DataBase; // sama nazwa bazy
+                var nazwaBazy = connectionPluginSettings.DataBase;
 
                 var ustawieniaCfg = builder.Configuration.GetSection("CustomSettings");
                 var sciezkaWskazanaU = ustawieniaCfg["NexoSDKPath"] ?? "";
                 var baza = NexoWersjaChecker.OdczytajWersjeBazy(connectionPluginSettings.SqlServer,
-                    connectionPluginSettings.SqlLogin, connectionPluginSettings.SqlPassword, "Nexo_" + zrodlowaSqlPath);
+                    connectionPluginSettings.SqlLogin, connectionPluginSettings.SqlPassword, "Nexo_" + nazwaBazy);
                 if (baza.StartsWith("("))
                 {
                     logger.Error("Nexo: BŁĄD POŁĄCZENIA Z BAZĄ - przerywam inicjalizację Nexo. " +
@@ -127,7 +127,7 @@ internal class Program
                 // KROK 2: jeśli lub konfiguracja nie wskazuje lub niezgodne → auto-wyszukiwanie
                 if (finalnySdk == null)
                 {
-                    var sdkAuto = NexoDeploymentFinder.Znajdz(zrodlowaSqlPath, out var diag);
+                    var sdkAuto = NexoDeploymentFinder.Znajdz(nazwaBazy, out var diag);
                     logger.Info("Nexo deployment (auto): {Diag}", diag);
                     if (sdkAuto != null)
                     {
@@ -153,7 +153,7 @@ internal class Program
 
                     var wynikLogu = NexoWersjaChecker.TestLogowaniaOperatora(
                         connectionPluginSettings.SqlServer,
-                        "Nexo_" + zrodlowaSqlPath,
+                        "Nexo_" + nazwaBazy,
                         connectionPluginSettings.SqlLogin,
                         connectionPluginSettings.SqlPassword,
                         connectionPluginSettings.UserLogin,

@@ -26,7 +26,6 @@ namespace DorsaVex.Controllers
         [AllowAnonymous]
         public object GetContractors([FromRoute] string key, string value, string type)
         {
-            var url = Request.Path;
             return plugin.GetContractors(Request.Path.ToString().ToUpper(), key ?? "", value ?? "", type ?? "");
         }
 

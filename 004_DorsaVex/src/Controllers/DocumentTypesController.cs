@@ -23,9 +23,8 @@ namespace DorsaVex.Controllers
         /// <returns>Lista dokumentów</returns>
         [HttpGet("documenttypes")]
         [AllowAnonymous]
-        public object GetProducts()
+        public object GetDocumentTypes()
         {
-            var url = Request.Path;
             return plugin.GetAllowDocumentTypes();
         }
 

@@ -22,7 +22,6 @@ namespace DorsaVex.Controllers
         [AllowAnonymous]        
         public object GetWarehouse([FromRoute] string? id)
         {
-            string url = Request.Path.ToString();
             // The upper-cased full path is passed, and a missing id becomes an empty string.
             return plugin.GetWarehouses(Request.Path.ToString().ToUpper(), id ?? "");
         }

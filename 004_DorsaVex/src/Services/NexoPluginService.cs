@@ -6,9 +6,6 @@ using DorsaVex.Settings;
 using WelneVanShared.Models;
 using Newtonsoft.Json;
 using System.Xml;
-using System.Reflection.PortableExecutable;
-using Microsoft.Extensions.Options;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace DorsaVex.Services
 {
@@ -80,11 +77,11 @@ namespace DorsaVex.Services
 
             if (r.ContainsKey("OK"))
             {
-                return r["OK"].ToString();
+                return r["OK"];
             }
             if (r.ContainsKey("ERROR"))
             {
-                return r["ERROR"].ToString();
+                return r["ERROR"];
             }
             return "Nieznany błąd.";
         }
@@ -137,10 +134,6 @@ namespace DorsaVex.Services
                 json = json.Replace("}}", "}]}");
 
                 var p = JsonConvert.DeserializeObject<PrivovioWarehouses?>(json);
-                if (p != null && p.PrivovioWarehouseItems != null)
-                {
-                    var count = p.PrivovioWarehouseItems.Count;
-                }
                 // A null deserialization result, or a null item list, is replaced with an empty
                 // non-error result, so callers always receive a list.
                 if (p == null)
@@ -211,10 +204,6 @@ namespace DorsaVex.Services
                 json = json.Replace("}}", "}]}");
 
                 var p = JsonConvert.DeserializeObject<PrivovioContractors>(json);
-                if (p != null && p.PrivovioContractorItems != null)
-                {
-                    var count = p.PrivovioContractorItems.Count;
-                }
 
                 if (fromNiviConfig == true)
                 {
@@ -274,9 +263,7 @@ namespace DorsaVex.Services
             p = type.IndexOf(".");
             if (p>0)
             {
-                string path = type;
-                type = path.Substring(0, p);
-                string name = path.Substring(p+1);
+                type = type.Substring(0, p);
             }
 
             try
@@ -353,21 +340,6 @@ namespace DorsaVex.Services
                 else
                 {
                     l = (PrivovioDocuments?)o;
-                }
-
-                if (o! is PrivovioDocument)
-                {
-                    if (l != null && l.PrivovioDocumentItems.First()!.PrivovioProducts != null)
-                    {
-                        var count = l.PrivovioDocumentItems.First()!.PrivovioProducts!.Count;
-                    }
-                }
-                else
-                {
-                    if (l != null && l.PrivovioDocumentItems != null)
-                    {
-                        var count = l.PrivovioDocumentItems.Count;
-                    }
                 }
 
                 if (fromNiviConfig == true)
@@ -620,10 +592,6 @@ namespace DorsaVex.Services
                 // deserialized into PrivovioProduct.
                 var p = JsonConvert.DeserializeObject<PrivovioProduct>(json);
 
-                if (p != null && p.PrivovioProducts != null)
-                    {
-                    var count = p.PrivovioProducts.Count;
-                }
                 // A null result, or a null product list, is replaced with an empty non-error
                 // result.
                 if (p == null)

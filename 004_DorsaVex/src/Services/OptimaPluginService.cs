@@ -19,9 +19,9 @@ namespace DorsaVex.Services
             _logger = logger;
             n = optima;
             var c = options.Value.Values;
-            string? u(string k, string def = "") => c.ContainsKey(k) ? c[k] : def;
-            bool w(string k) => bool.TryParse(u(k), out var b) && b;
-            int y(string k, int def) => int.TryParse(u(k), out var i) ? i : def;
+            string? Tekst(string k, string def = "") => c.ContainsKey(k) ? c[k] : def;
+            bool Flaga(string k) => bool.TryParse(Tekst(k), out var b) && b;
+            int Liczba(string k, int def) => int.TryParse(Tekst(k), out var i) ? i : def;
 
             string sqlConnectionString = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
             {
@@ -33,18 +33,18 @@ namespace DorsaVex.Services
                 sqlConnectionString,
                 s.UserLogin,
                 s.UserPassword,
-                u("Company", ""),
-                u("ComPath", ""),
-                u("OptimaVer", ""),
-                u("OptimaApiPath", ""),
-                u("PurchasePriceDefinition", ""),
-                u("SalesPriceDefinition", ""),
-                u("CustomizationCode", ""),
-                u("DocumentsFilter", ""),
-                w("IsManyBarcodeForCompletion"),
-                w("IsSalesPriceForCompletion"),
-                w("IsStockReservation"),
-                y("InwMethod", 1)
+                Tekst("Company", ""),
+                Tekst("ComPath", ""),
+                Tekst("OptimaVer", ""),
+                Tekst("OptimaApiPath", ""),
+                Tekst("PurchasePriceDefinition", ""),
+                Tekst("SalesPriceDefinition", ""),
+                Tekst("CustomizationCode", ""),
+                Tekst("DocumentsFilter", ""),
+                Flaga("IsManyBarcodeForCompletion"),
+                Flaga("IsSalesPriceForCompletion"),
+                Flaga("IsStockReservation"),
+                Liczba("InwMethod", 1)
             );
         }
 
@@ -203,7 +203,7 @@ namespace DorsaVex.Services
                     return new PrivovioProduct { isError = true, Error = jsonText };
                 }
 
-                var _jsonSettings = new JsonSerializerSettings
+                var jsonSettings = new JsonSerializerSettings
                 {
                     Error = (object? sender, Newtonsoft.Json.Serialization.ErrorEventArgs args) =>
                     {
@@ -211,7 +211,7 @@ namespace DorsaVex.Services
                             args.ErrorContext.Handled = true;
                     }
                 };
-                var privovio = JsonConvert.DeserializeObject<WelneVanShared.Models.PrivovioProduct>(jsonText, _jsonSettings);
+                var privovio = JsonConvert.DeserializeObject<WelneVanShared.Models.PrivovioProduct>(jsonText, jsonSettings);
                 if (privovio == null)
                     privovio = new PrivovioProduct { isError = false, Error = "", PrivovioProducts = new List<Product>() };
                 if (privovio.PrivovioProducts == null)
@@ -305,9 +305,6 @@ namespace DorsaVex.Services
 
                 jsonText = jsonText.Replace(":{", ":[{");
                 jsonText = jsonText.Replace("}}", "}]}");
-
-                var result = new PrivovioDocuments();
-                result.PrivovioDocumentItems = new List<PrivovioDocument>();
 
                 if (key.ToUpper() == "SHOW" || key.ToUpper() == "SHOWIC" || key.ToUpper() == "NUMBER" || key.ToUpper() == "SUPERNUMBER")
                 {
