@@ -259,8 +259,8 @@ namespace NexoPlugin.Services
 
             using var deklaracja = dokumentyZakupu.Znajdz(dokument);
 
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-            var konfiguracjaPZ = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne;
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracjaPZ = konfiguracje.DaneDomyslne.PrzyjecieZewnetrzne;
             
             using (var nowyDokument = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IPrzyjeciaZewnetrzne>().Utworz(konfiguracjaPZ))
             {
@@ -477,8 +477,8 @@ namespace NexoPlugin.Services
                 {
                     string errStr = "";
                     InsERT.Moria.ModelDanych.DokumentMMW inputMMdd = wydaniaMiedzymagazynowe.Dane.Wszystkie().Where(j => j.Id == dokumentMMWId).FirstOrDefault();
-                    var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-                    var konfiguracjaPM = konfigurajca.DaneDomyslne.PrzyjecieMiedzymagazynowe;
+                    var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+                    var konfiguracjaPM = konfiguracje.DaneDomyslne.PrzyjecieMiedzymagazynowe;
                     using (var nowyDokument2 = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IPrzyjeciaMiedzymagazynowe>().Utworz(konfiguracjaPM))
                     {
 
@@ -848,8 +848,8 @@ namespace NexoPlugin.Services
 
             var asortymenty = sfera.PodajObiektTypu<InsERT.Moria.Asortymenty.IAsortymenty>();
 
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-            var konfiguracjaFZ = konfigurajca.DaneDomyslne.FakturaZakupuVAT;
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracjaFZ = konfiguracje.DaneDomyslne.FakturaZakupuVAT;
             var dokumentyZakupu = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IDokumentyZakupu>();
 
             using (var nowyDokument = dokumentyZakupu.Utworz(konfiguracjaFZ))
@@ -1037,8 +1037,8 @@ namespace NexoPlugin.Services
 
             var statusyDokumentow = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IStatusyDokumentow>().DaneDomyslne;
 
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-            var konfiguracjaFS = konfigurajca.DaneDomyslne.FakturaVAT;
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracjaFS = konfiguracje.DaneDomyslne.FakturaVAT;
             var dokumentySprzedazy = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IDokumentySprzedazy>();
 
             using (var nowyDokument = dokumentySprzedazy.Utworz(konfiguracjaFS))
@@ -1168,8 +1168,8 @@ namespace NexoPlugin.Services
 
             using var deklaracja = dokumnetyZD.Znajdz(dokument);
 
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-            var konfiguracjaPZ = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne;
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracjaPZ = konfiguracje.DaneDomyslne.PrzyjecieZewnetrzne;
             var przyjeciaZewnetrzne = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IPrzyjeciaZewnetrzne>();
 
             using (var nowyDokument = przyjeciaZewnetrzne.Utworz(konfiguracjaPZ))
@@ -1303,8 +1303,8 @@ namespace NexoPlugin.Services
 
             using var deklaracja = dokumnetyZK.Znajdz(dokument);
 
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
-            var konfiguracjaWZ = konfigurajca.DaneDomyslne.WydanieZewnetrzne;
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracjaWZ = konfiguracje.DaneDomyslne.WydanieZewnetrzne;
             var wydaniaZewnetrzne = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IWydaniaZewnetrzne>();
 
             using (var nowyDokument = wydaniaZewnetrzne.Utworz(konfiguracjaWZ))
@@ -1789,7 +1789,7 @@ namespace NexoPlugin.Services
                         p["Barcode"].FirstChild.Value = p["Barcode"].FirstChild.Value + ", *";
                 }
 
-                var nodeToDel = new List<int>();
+                var nodeToKeep = new List<int>();
                 var idSymbolAlreadExist = new List<string>();
                 var idx = 0;
                 foreach (XmlNode p in s5Product)
@@ -1798,13 +1798,13 @@ namespace NexoPlugin.Services
                     if (p["Main"].FirstChild.Value == "1" && !idSymbolAlreadExist.Contains(symbolItem))
                     {
                         idSymbolAlreadExist.Add(symbolItem);
-                        nodeToDel.Add(idx);
+                        nodeToKeep.Add(idx);
                     }
                     idx++;
                 }
                 for (int i = s5Product.Count - 1; i >= 0; i--)
                 {
-                    if (!nodeToDel.Contains(i))
+                    if (!nodeToKeep.Contains(i))
                     {
                         s5Product[i].ParentNode.RemoveChild(s5Product[i]);
                     }
@@ -2092,37 +2092,37 @@ FOR XML path('Info'), ELEMENTS, TYPE
             using Uchwyt sfera = NexoPlugin.Helper.Uchwyty.UtworzNowy(danePolaczenia, new NexoPlugin.Helper.PostepLadowaniaSfery());
             var podmioty = sfera.PodajObiektTypu<InsERT.Moria.Klienci.IPodmioty>();
             ModelDanych.Konfiguracja konf;
-            var konfigurajca = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
+            var konfiguracje = sfera.PodajObiektTypu<InsERT.Moria.Dokumenty.Logistyka.IKonfiguracje>();
             switch (d.DocType)
             {
                 case WelneVanShared.Models.DocumentTypes.MMW:
-                    konf = konfigurajca.DaneDomyslne.WydanieMiedzymagazynowe; break;
+                    konf = konfiguracje.DaneDomyslne.WydanieMiedzymagazynowe; break;
                 case WelneVanShared.Models.DocumentTypes.MMP:
-                    konf = konfigurajca.DaneDomyslne.PrzyjecieMiedzymagazynowe; break;
+                    konf = konfiguracje.DaneDomyslne.PrzyjecieMiedzymagazynowe; break;
                 case WelneVanShared.Models.DocumentTypes.PZ:
-                    konf = konfigurajca.DaneDomyslne.PrzyjecieZewnetrzne; break;
+                    konf = konfiguracje.DaneDomyslne.PrzyjecieZewnetrzne; break;
                 case WelneVanShared.Models.DocumentTypes.FZ:
-                    konf = konfigurajca.DaneDomyslne.FakturaZakupuVAT; break;
+                    konf = konfiguracje.DaneDomyslne.FakturaZakupuVAT; break;
                 case WelneVanShared.Models.DocumentTypes.FS:
-                    konf = konfigurajca.DaneDomyslne.FakturaVAT; break;
+                    konf = konfiguracje.DaneDomyslne.FakturaVAT; break;
                 case WelneVanShared.Models.DocumentTypes.PA:
                     if (d.ContractorId == null)
-                        konf = konfigurajca.DaneDomyslne.Paragon;
+                        konf = konfiguracje.DaneDomyslne.Paragon;
                     else
-                        konf = konfigurajca.DaneDomyslne.ParagonImienny;
+                        konf = konfiguracje.DaneDomyslne.ParagonImienny;
                     break;
                 case WelneVanShared.Models.DocumentTypes.WZ:
-                    konf = konfigurajca.DaneDomyslne.WydanieZewnetrzne; break;
+                    konf = konfiguracje.DaneDomyslne.WydanieZewnetrzne; break;
                 case WelneVanShared.Models.DocumentTypes.RW:
-                    konf = konfigurajca.DaneDomyslne.RozchodWewnetrzny; break;
+                    konf = konfiguracje.DaneDomyslne.RozchodWewnetrzny; break;
                 case WelneVanShared.Models.DocumentTypes.PW:
-                    konf = konfigurajca.DaneDomyslne.PrzychodWewnetrzny; break;
+                    konf = konfiguracje.DaneDomyslne.PrzychodWewnetrzny; break;
                 case WelneVanShared.Models.DocumentTypes.ZK:
-                    konf = konfigurajca.DaneDomyslne.ZamowienieOdKlienta; break;
+                    konf = konfiguracje.DaneDomyslne.ZamowienieOdKlienta; break;
                 case WelneVanShared.Models.DocumentTypes.ZD:
-                    konf = konfigurajca.DaneDomyslne.ZamowienieDoDostawcy; break;
+                    konf = konfiguracje.DaneDomyslne.ZamowienieDoDostawcy; break;
                 case WelneVanShared.Models.DocumentTypes.INW:
-                    konf = konfigurajca.DaneDomyslne.SpisInwentaryzacyjny; break;
+                    konf = konfiguracje.DaneDomyslne.SpisInwentaryzacyjny; break;
                 default:
                     return new Dictionary<string, string> { { "ERROR", $"Brak implementacji typu dokumentu {d.DocType} dla {d.Number}" } };
             }
